@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace WePlayer;
+
+public partial class MainWindow : Window
+{
+}
