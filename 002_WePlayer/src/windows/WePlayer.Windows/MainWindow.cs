@@ -52,6 +52,7 @@ public MainWindow() : this(Array.Empty<string>()) { }
             if (TopLevel.GetTopLevel(OverlayRoot) is Window window && window != this)
             {
                 window.Title = "We Player · 조작";
+                window.AddHandler(InputElement.KeyDownEvent, Window_KeyDown, RoutingStrategies.Tunnel);
                 window.Closing += (_, eventArgs) =>
                 {
                     if (!_closing && !_ownerCloseRequested)

@@ -28,6 +28,12 @@ public sealed record QueueItem(string Path)
 {
     public string Name => System.IO.Path.GetFileName(Path);
     public string Folder => System.IO.Path.GetDirectoryName(Path) ?? "";
+    public int Number { get; init; }
+}
+
+public sealed record SubtitleChoice(int Id, string Label)
+{
+    public override string ToString() => Label;
 }
 
 public sealed class PlaybackQueue
@@ -48,7 +54,7 @@ public sealed class PlaybackQueue
         {
             var full = Path.GetFullPath(path);
             if (_items.Any(x => comparer.Equals(x.Path, full))) continue;
-            _items.Add(new(full));
+            _items.Add(new(full) { Number = _items.Count + 1 });
             added++;
         }
         return added;

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace WePlayer;
-
-public partial class MainWindow : Window
-{
-}
