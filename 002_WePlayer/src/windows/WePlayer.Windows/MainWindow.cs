@@ -45,6 +45,8 @@ public MainWindow() : this(Array.Empty<string>()) { }
         OverlayRoot.AddHandler(DragDrop.DropEvent, Files_Drop);
         OverlayRoot.AddHandler(DragDrop.DragOverEvent, Files_DragOver);
         OverlayRoot.PointerReleased += EndWindowManipulation;
+        // VideoView raises each unhandled press of its overlay again on itself, which doubles every double tap.
+        OverlayRoot.PointerPressed += (_, e) => e.Handled = true;
         Header.PointerCaptureLost += (_, _) => _draggingWindow = false;
         ResizeHandle.PointerCaptureLost += (_, _) => _resizingWindow = false;
         OverlayRoot.AttachedToVisualTree += (_, _) =>
@@ -210,6 +212,7 @@ public MainWindow() : this(Array.Empty<string>()) { }
                 Title = "We Player에서 재생", AllowMultiple = true,
                 FileTypeFilter = [MediaType]
             });
+            RaiseOverlay();
             await AddAndPlayAsync(files.Select(x => x.TryGetLocalPath()).OfType<string>());
         }
         catch (Exception ex) { await MessageAsync("파일 열기", ex.Message); }
@@ -227,6 +230,7 @@ public MainWindow() : this(Array.Empty<string>()) { }
             {
                 Title = "자막 열기", AllowMultiple = false, FileTypeFilter = [SubtitleType]
             })).FirstOrDefault()?.TryGetLocalPath();
+            RaiseOverlay();
             if (subtitle is not null) LoadSubtitle(subtitle);
         }
         catch (Exception ex) { await MessageAsync("자막 열기", ex.Message); }

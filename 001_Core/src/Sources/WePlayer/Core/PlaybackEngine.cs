@@ -23,7 +23,7 @@ public sealed class PlaybackEngine : IDisposable
         if (string.IsNullOrWhiteSpace(folder) && OperatingSystem.IsWindows())
             folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VideoLAN", "VLC");
         LibVLCSharp.Shared.Core.Initialize(string.IsNullOrWhiteSpace(folder) ? null : folder);
-        _libVlc = enableAudioOutput ? new LibVLC() : new LibVLC("--aout=adummy");
+        _libVlc = enableAudioOutput ? new LibVLC() : new LibVLC("--no-audio");
         Player = new MediaPlayer(_libVlc);
     }
 
