@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using WePlayer.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
@@ -39,9 +38,15 @@ public static class TestApp
     {
         var window = new MainWindow(args);
         window.Show();
+        // VideoView sizes its overlay window when its own size changes; headless lays it out before the overlay exists.
+        window.Width--;
+        await UntilAsync(() => window.Overlay().Bounds.Width == window.Bounds.Width - 2);
         if (args.Length > 0) await UntilAsync(() => window.Title == Path.GetFileName(args[0]) + " — We Player" && Elapsed(window) > 0);
         return window;
     }
+
+    public static Task PlayingAsync(this MainWindow window, string name) =>
+        UntilAsync(() => window.Title == name + " — We Player" && window.Text("StatusText") == "재생 중");
 
     public static async Task UntilAsync(Func<bool> condition, int seconds = 10)
     {
@@ -79,15 +84,41 @@ public static class TestApp
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Lays out and renders the overlay, so that pointer input finds its controls.</summary>
+    public static void Settle(this MainWindow window)
+    {
+        window.Overlay().UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+    }
+
+    /// <summary>Presses and releases the mouse over the middle of a control of the overlay, once or twice.</summary>
+    public static void Mouse(this MainWindow window, Control target, int clicks = 1)
+    {
+        window.Settle();
+        window.Mouse(target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window.Overlay())!.Value, clicks);
+    }
+
+    public static void Mouse(this MainWindow window, Point point, int clicks = 1)
+    {
+        window.Settle();
+        for (var i = 0; i < clicks; i++)
+        {
+            window.Overlay().MouseDown(point, MouseButton.Left);
+            window.Overlay().MouseUp(point, MouseButton.Left);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
     public static void Drop(this MainWindow window, params string[] paths)
     {
         var data = new DataObject();
         data.Set(DataFormats.Files, paths.Select(LocalFile.Of).ToArray());
-        window.Overlay().DragDrop(new Point(200, 200), RawDragEventType.Drop, data, DragDropEffects.Copy);
+        foreach (var type in (RawDragEventType[])[RawDragEventType.DragEnter, RawDragEventType.Drop])
+            window.Overlay().DragDrop(new Point(200, 200), type, data, DragDropEffects.Copy);
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>A dropped file as the system hands it over: only its path and name are read.</summary>
+    /// <summary>A dropped file as the system hands it over: only its path is read.</summary>
     public class LocalFile : DispatchProxy
     {
         private string _path = "";
@@ -99,11 +130,6 @@ public static class TestApp
             return file;
         }
 
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name switch
-        {
-            "get_Path" => new Uri(_path),
-            "get_Name" => Path.GetFileName(_path),
-            _ => null
-        };
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name == "get_Path" ? new Uri(_path) : null;
     }
 }

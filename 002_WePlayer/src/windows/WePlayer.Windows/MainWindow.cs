@@ -257,7 +257,7 @@ public MainWindow() : this(Array.Empty<string>()) { }
         try
         {
             var paths = (e.Data.GetFiles()?.Select(x => x.TryGetLocalPath()).OfType<string>() ?? []).ToArray();
-            if (paths.Any(MediaFiles.IsMedia)) await AddAndPlayAsync(paths);
+            if (!paths.All(MediaFiles.IsSubtitle)) await AddAndPlayAsync(paths);
             foreach (var subtitle in paths.Where(MediaFiles.IsSubtitle)) LoadSubtitle(subtitle);
         }
         catch (Exception ex) { await MessageAsync("파일 열기", ex.Message); }
