@@ -2,13 +2,13 @@ namespace WePlayer.Core;
 
 public static class MediaFiles
 {
-    public static readonly string[] VideoExtensions =
+    public static readonly string[] MediaExtensions =
     [".mp4", ".mov", ".mkv", ".m4v", ".avi", ".webm", ".ts", ".m2ts", ".wmv", ".mp3", ".flac", ".wav", ".m4a"];
 
     public static readonly string[] SubtitleExtensions =
     [".srt", ".ass", ".ssa", ".smi", ".vtt", ".sub", ".idx"];
 
-    public static bool IsMedia(string path) => VideoExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+    public static bool IsMedia(string path) => MediaExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
     public static bool IsSubtitle(string path) => SubtitleExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
     public static string FormatTime(long milliseconds)

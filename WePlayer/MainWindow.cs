@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     private bool _videoOnly, _chromeVisible = true;
     private bool _ownerCloseRequested;
     private Point? _lastPointer;
-    private PixelPoint? _lastNativePointer;
+    private PixelPoint? _lastScreenPointer;
     private bool _draggingWindow;
     private bool _resizingWindow;
 
@@ -199,7 +199,7 @@ public MainWindow() : this(Array.Empty<string>()) { }
     }
 
     private static FilePickerFileType MediaType => new("동영상·음악")
-    { Patterns = MediaFiles.VideoExtensions.Select(x => "*" + x).ToArray() };
+    { Patterns = MediaFiles.MediaExtensions.Select(x => "*" + x).ToArray() };
     private static FilePickerFileType SubtitleType => new("자막 파일")
     { Patterns = MediaFiles.SubtitleExtensions.Select(x => "*" + x).ToArray() };
 
