@@ -9,7 +9,6 @@ using WePlayer.Core;
 
 namespace WePlayer;
 
-
 public partial class MainWindow : Window
 {
     private readonly PlaybackQueue _queue = new();
@@ -30,7 +29,7 @@ public partial class MainWindow : Window
 
     private PixelPoint _manipulationPointerStart, _manipulationWindowStart;
     private Size _manipulationSizeStart;
-public MainWindow() : this(Array.Empty<string>()) { }
+    public MainWindow() : this(Array.Empty<string>()) { }
     public MainWindow(string[] args)
     {
         InitializeComponent();
